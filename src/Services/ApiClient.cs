@@ -521,8 +521,23 @@ public sealed class ApiClient
         IProgress<(long Done, long Total)>? progress,
         CancellationToken ct,
         long knownSize = -1L,
-        int segmentCap = 8)
+        int segmentCap = 8,
+        int maxAttempts = 1)
     {
+        // Every attempt but the last swallows its failure and starts again from what is on disk.
+        // A cancellation is never retried.
+        for (int attempt = 1; attempt < maxAttempts; attempt++)
+        {
+            try
+            {
+                await DownloadFileAsync(url, destPath, progress, ct, knownSize, segmentCap);
+                return;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException && !ct.IsCancellationRequested)
+            {
+            }
+        }
+
         Directory.CreateDirectory(Path.GetDirectoryName(destPath)!);
         (long probedTotal, bool acceptRanges) = await ProbeAsync(url, ct);
         // A probed size wins over the caller's knownSize; -1 means the size is unknown.

@@ -47,7 +47,7 @@ namespace JalveLia.ViewModels
             OpenDataCommand = new RelayCommand(() => PlatformInfo.OpenPath(DataPaths.Root));
             OpenGameCommand = new RelayCommand(() => PlatformInfo.OpenPath(DataPaths.GameRoot));
             CopyDiagCommand = new RelayCommand(() => Ui.Copy(Diagnostics()));
-            CheckUpdateCommand = new AsyncCommand(() => _main.CheckUpdateAsync());
+            CheckUpdateCommand = new AsyncCommand(() => _main.CheckUpdateAsync(manual: true));
             OpenSiteCommand = new RelayCommand(() => PlatformInfo.OpenUrl("https://site.example"));
             OpenReleasesCommand = new RelayCommand(() => PlatformInfo.OpenUrl("https://github.com/example-user/BravelioLauncher/releases"));
             OpenCommunityCommand = new RelayCommand(() => PlatformInfo.OpenUrl("https://community.example"));
@@ -283,7 +283,7 @@ namespace JalveLia.ViewModels
             OpenGameLogCommand = new RelayCommand(() => PlatformInfo.OpenPath(DataPaths.GameLogs));
             CopyDiagCommand = new RelayCommand(() => Ui.Copy(_main.About.Diagnostics()));
             ClearCacheCommand = new AsyncCommand(ClearCacheAsync);
-            CheckUpdateCommand = new AsyncCommand(() => _main.CheckUpdateAsync());
+            CheckUpdateCommand = new AsyncCommand(() => _main.CheckUpdateAsync(manual: true));
             ResetCommand = new AsyncCommand(ResetAsync);
             RefreshPacksCommand = new AsyncCommand(() => RefreshPackRowsAsync(true));
 

@@ -209,9 +209,10 @@ public sealed class HomeViewModel : PageViewModel
         Worlds.Clear();
         foreach (var w in status.Worlds.Take(6))
         {
-            // Keys are matched upper-cased. An unknown key shows the raw environment text, or a
-            // dash when blank.
-            var kind = w.EnvironmentKey.ToUpperInvariant() switch
+            // Keys (the environment text when no key is sent) are matched upper-cased. An unknown
+            // key shows the raw environment text, or a dash when blank.
+            var key = string.IsNullOrWhiteSpace(w.EnvironmentKey) ? w.Environment : w.EnvironmentKey;
+            var kind = key.ToUpperInvariant() switch
             {
                 "NORMAL" or "OVERWORLD" => "主世界",
                 "NETHER" => "下界",

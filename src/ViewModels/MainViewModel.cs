@@ -110,7 +110,7 @@ public sealed class MainViewModel : ObservableObject, IUiHost
 
     public Window? Window { get; set; }
     public string VersionLabel => "v" + PlatformInfo.AppVersion + " · macOS";
-    public bool IsMockMode { get; private set; }
+    public bool IsMockMode { get; private set; } = Environment.GetEnvironmentVariable("BRAVELIO_MOCK") == "1";
     public string DataHint => DataPaths.Root;
 
     private LauncherConfig? _config;
@@ -255,6 +255,9 @@ public sealed class MainViewModel : ObservableObject, IUiHost
 
     public async Task<LauncherConfig> GetConfigAsync(bool force = false)
     {
+        // Demo mode never fetches. Yielding lets ApplyMock, which runs right after construction,
+        // store its config before the settings page's first read.
+        if (IsMockMode) { await Task.Yield(); return _config ?? new LauncherConfig(); }
         // The stored config is reused for under two minutes: a call 119 s after the fetch returns
         // it, and a call at 120 s fetches again.
         if (!force && _config != null && DateTime.Now - _configAt < TimeSpan.FromMinutes(2))

@@ -88,13 +88,14 @@ public sealed class RelayCommand<T> : ICommand
     public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 
     /// <summary>
-    /// A parameter of type T is used as is. Otherwise ChangeType is tried, and null or an
-    /// unconvertible value gives default(T).
+    /// A parameter of type T is used as is. Otherwise ChangeType to T (or the type inside a
+    /// nullable T, so "3" gives 3 for int?) is tried, and null or an unconvertible value gives
+    /// default(T).
     /// </summary>
     private static T Convert(object? parameter)
     {
         if (parameter is T t) return t;
-        try { return (T)System.Convert.ChangeType(parameter, typeof(T))!; }
+        try { return (T)System.Convert.ChangeType(parameter, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T))!; }
         catch { return default!; }
     }
 }

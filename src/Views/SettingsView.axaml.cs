@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -13,11 +14,13 @@ namespace JalveLia.Views;
 
 public partial class SettingsView : UserControl
 {
+    public SettingsView() => PopulateLayout(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), this);
+
     /// <summary>
     /// Builds the whole settings page in code and installs it as the view's content. Every binding
     /// is a string path resolved against the DataContext at runtime, so renaming a view-model
     /// property or command breaks it silently: the control just shows nothing or does nothing. The
-    /// method is unsafe only because the modpack item template is handed a function pointer.
+    /// service provider is not needed by the modpack item template, which builds rows in code.
     /// </summary>
     private static unsafe void PopulateLayout(IServiceProvider serviceProvider, SettingsView view)
     {
@@ -306,16 +309,12 @@ public partial class SettingsView : UserControl
                     },
                 }));
 
-        // Each modpack row is built by a deferred factory from the serviceProvider passed in here.
-        // Row controls are created when the template is applied to an item, not up front.
+        // Each modpack row is built by BuildItemRow when the template is applied to an item, not
+        // up front.
         var modpackList = new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("Modpacks"),
-            ItemTemplate = new DataTemplate
-            {
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                    (nint)(delegate*<IServiceProvider, object>)&XamlClosure_7.Build_1, serviceProvider),
-            },
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildItemRow()),
         };
 
         // The modpack list and the empty-state box are both always in the tree. Only the negated
