@@ -72,16 +72,8 @@ public sealed class ApiClient
     public async Task<LauncherConfig> GetConfigAsync(CancellationToken ct = default)
     {
         LauncherConfig cfg = new LauncherConfig();
-        JsonNode? root;
-        try
-        {
-            root = await GetJsonAsync("/api/config", ct);
-        }
-        catch
-        {
-            return cfg;
-        }
-
+        // A failed fetch throws, so the caller can fall back to its cached config.
+        JsonNode? root = await GetJsonAsync("/api/config", ct);
         if (root is null)
         {
             return cfg;
