@@ -5,18 +5,12 @@ using Avalonia.VisualTree;
 using JalveLia.ViewModels;
 using JalveLia.Views;
 using Xunit;
+using static JalveLia.Tests.TestSetup;
 
 namespace JalveLia.Tests;
 
 public class AppTests
 {
-    private static (MainWindow Window, MainViewModel Vm) Start()
-    {
-        var window = App.CreateMainWindow();
-        window.Show();
-        return (window, (MainViewModel)window.DataContext!);
-    }
-
     private static T Find<T>(Window window) where T : Control
     {
         Dispatcher.UIThread.RunJobs();

@@ -1,6 +1,9 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
+using JalveLia.ViewModels;
+using JalveLia.Views;
 
 [assembly: AvaloniaTestApplication(typeof(JalveLia.Tests.TestSetup))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -12,14 +15,56 @@ public static class TestSetup
     /// <summary>A fresh data root for the whole run, set before DataPaths is first touched.</summary>
     public static readonly string DataRoot = Path.Combine(Path.GetTempPath(), "jalvelia-tests-" + Guid.NewGuid().ToString("N"));
 
+    public static string RepoRoot { get; } = FindRepoRoot();
+
     [ModuleInitializer]
     internal static void PointDataRoot()
     {
         Environment.SetEnvironmentVariable("BRAVELIO_DATA_ROOT", DataRoot);
-        // Nothing listens on the discard port, so the built-in server address is never asked.
+        PointAtNothing();
+    }
+
+    /// <summary>Nothing listens on the discard port, so no built-in address is ever asked.</summary>
+    public static void PointAtNothing()
+    {
         Environment.SetEnvironmentVariable("BRAVELIO_API_BASE", "http://127.0.0.1:9");
+        Environment.SetEnvironmentVariable("BRAVELIO_UPSTREAM_BASE", "http://127.0.0.1:9");
     }
 
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>Starts the program's main window as App does, and shows it.</summary>
+    public static (MainWindow Window, MainViewModel Vm) Start()
+    {
+        var window = App.CreateMainWindow();
+        window.Show();
+        return (window, (MainViewModel)window.DataContext!);
+    }
+
+    /// <summary>Runs the UI thread until the condition holds, for at most 20 s.</summary>
+    public static async Task WaitFor(Func<bool> condition, string what)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("waited for " + what);
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>Waits for a dialog of the given type and returns it.</summary>
+    public static async Task<T> DialogOf<T>(MainViewModel vm) where T : DialogViewModel
+    {
+        await WaitFor(() => vm.Dialog is T, typeof(T).Name);
+        return (T)vm.Dialog!;
+    }
+
+    private static string FindRepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "data"))) dir = dir.Parent;
+        return dir?.FullName ?? throw new DirectoryNotFoundException("stubs/data");
+    }
 }
