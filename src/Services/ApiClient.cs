@@ -29,6 +29,22 @@ public sealed class ApiClient
         }
     }
 
+    /// <summary>
+    /// An outside service's address. With BRAVELIO_UPSTREAM_BASE set, its scheme and host give way
+    /// to that base and its path and query stay; unset, the address is returned as it is.
+    /// </summary>
+    public static string Upstream(string url)
+    {
+        string? env = Environment.GetEnvironmentVariable("BRAVELIO_UPSTREAM_BASE")?.Trim();
+        if (string.IsNullOrWhiteSpace(env))
+        {
+            return url;
+        }
+
+        string rest = new Uri(url).PathAndQuery;
+        return env.TrimEnd('/') + (rest == "/" ? "" : rest);
+    }
+
     public string BaseUrl { get; }
 
     public ApiClient(string? baseUrl = null)

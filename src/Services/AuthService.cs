@@ -48,13 +48,13 @@ public sealed class AuthService
         string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("BRAVELIO_MS_CLIENT_ID"))
             ? "YOUR_MICROSOFT_CLIENT_ID"
             : Environment.GetEnvironmentVariable("BRAVELIO_MS_CLIENT_ID")!.Trim();
-    private const string DeviceCodeUrl = "https://login.microsoftonline.com/consumers/oauth2/v2.0/devicecode";
-    private const string TokenUrl = "https://login.microsoftonline.com/consumers/oauth2/v2.0/token";
-    private const string XboxUserUrl = "https://user.auth.xboxlive.com/user/authenticate";
-    private const string XstsUrl = "https://xsts.auth.xboxlive.com/xsts/authorize";
-    private const string MinecraftLoginUrl = "https://api.minecraftservices.com/authentication/login_with_xbox";
-    private const string MinecraftProfileUrl = "https://api.minecraftservices.com/minecraft/profile";
-    private const string CapeActiveUrl = "https://api.minecraftservices.com/minecraft/profile/capes/active";
+    private static string DeviceCodeUrl => ApiClient.Upstream("https://login.microsoftonline.com/consumers/oauth2/v2.0/devicecode");
+    private static string TokenUrl => ApiClient.Upstream("https://login.microsoftonline.com/consumers/oauth2/v2.0/token");
+    private static string XboxUserUrl => ApiClient.Upstream("https://user.auth.xboxlive.com/user/authenticate");
+    private static string XstsUrl => ApiClient.Upstream("https://xsts.auth.xboxlive.com/xsts/authorize");
+    private static string MinecraftLoginUrl => ApiClient.Upstream("https://api.minecraftservices.com/authentication/login_with_xbox");
+    private static string MinecraftProfileUrl => ApiClient.Upstream("https://api.minecraftservices.com/minecraft/profile");
+    private static string CapeActiveUrl => ApiClient.Upstream("https://api.minecraftservices.com/minecraft/profile/capes/active");
 
     private static readonly string AuthFile = Path.Combine(DataPaths.LauncherRoot, "auth.json");
 

@@ -7,10 +7,10 @@ namespace JalveLia.Services;
 /// <summary>官方(Mojang) + BMCLAPI 镜像的 Minecraft 安装器：版本元数据/客户端/库/资源索引/natives，可装配 Fabric。</summary>
 public sealed class GameInstaller
 {
-    private const string Bmcl = "https://bmclapi2.bangbang93.com";
-    private const string FabricMeta = "https://meta.fabricmc.net";
-    private const string OfficialManifest = "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json";
-    private const string OfficialAssets = "https://resources.download.minecraft.net";
+    private static string Bmcl => ApiClient.Upstream("https://bmclapi2.bangbang93.com");
+    private static string FabricMeta => ApiClient.Upstream("https://meta.fabricmc.net");
+    private static string OfficialManifest => ApiClient.Upstream("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json");
+    private static string OfficialAssets => ApiClient.Upstream("https://resources.download.minecraft.net");
     /// <summary>
     /// This timeout covers JSON fetches only. File downloads go through _download.
     /// </summary>

@@ -195,7 +195,7 @@ public static class JavaService
         progress?.Report(new LaunchProgressInfo("java", 0, $"准备下载 Java {req}…"));
         Directory.CreateDirectory(DataPaths.Jre);
         Directory.CreateDirectory(DataPaths.Downloads);
-        var url = $"https://api.adoptium.net/v3/assets/latest/{req}/hotspot?architecture={PlatformInfo.AdoptiumArch}&image_type=jdk&os=mac&vendor=eclipse";
+        var url = ApiClient.Upstream($"https://api.adoptium.net/v3/assets/latest/{req}/hotspot?architecture={PlatformInfo.AdoptiumArch}&image_type=jdk&os=mac&vendor=eclipse");
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd($"BravelioLauncher/{PlatformInfo.AppVersion}");
         // 1) 取包信息.
