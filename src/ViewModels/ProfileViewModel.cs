@@ -77,6 +77,7 @@ public sealed class ProfileViewModel : PageViewModel
     public ICommand RefreshCommand { get; }
     public ICommand CopyUuidCommand { get; }
     public ICommand RefreshProfileCommand { get; }
+    public ICommand HideCapeCommand { get; }
 
     public ProfileViewModel(MainViewModel main, ApiClient api)
     {
@@ -86,6 +87,8 @@ public sealed class ProfileViewModel : PageViewModel
         LogoutCommand = new AsyncCommand(() => _main.LogoutAsync());
         RefreshCommand = new AsyncCommand(RefreshAsync);
         CopyUuidCommand = new RelayCommand(() => Ui.Copy(Uuid));
+        // An empty id hides the active cape.
+        HideCapeCommand = new AsyncCommand(() => UseCapeAsync(""));
         RefreshProfileCommand = new AsyncCommand(async () =>
         {
             if (_session == null) return;

@@ -32,20 +32,23 @@ public static class Server
         app.MapGet("/api/player", (HttpContext ctx, string? name) =>
         {
             var player = data.Find(ctx, "api/players.json", name, null);
-            if (player == null) return Results.NotFound(new JsonObject { ["ok"] = false });
+            if (player == null) return Reply(new JsonObject { ["ok"] = false }, 404);
             player["ok"] = true;
-            return Results.Text(player.ToJsonString(), "application/json");
+            return Reply(player);
         });
         app.MapGet("/api/ban", (HttpContext ctx, string? name, string? uuid) =>
         {
             var ban = data.Find(ctx, "api/bans.json", name, uuid);
-            var reply = new JsonObject { ["fresh"] = true, ["name"] = name ?? "", ["banned"] = ban != null, ["ban"] = ban };
-            return Results.Text(reply.ToJsonString(), "application/json");
+            return Reply(new JsonObject { ["fresh"] = true, ["name"] = name ?? "", ["banned"] = ban != null, ["ban"] = ban });
         });
 
+        SignIn.Map(app, data);
         app.Start();
         return app;
     }
+
+    public static IResult Reply(JsonNode body, int status = 200)
+        => Results.Text(body.ToJsonString(), "application/json", null, status);
 }
 
 /// <summary>The data folder: JSON answers with their placeholders filled, and served files.</summary>

@@ -10,6 +10,8 @@ namespace JalveLia.Tests;
 /// <summary>The sidebar pages against the server stand-in, as the program joins them.</summary>
 public class PageTests
 {
+    public PageTests() => ResetState();
+
     /// <summary>Starts the program against a stand-in whose announcement is already off.</summary>
     private static async Task<MainViewModel> StartAsync(StandInServer server)
     {

@@ -34,6 +34,13 @@ public sealed class StandInServer : IDisposable
         File.WriteAllText(path, node.ToJsonString());
     }
 
+    /// <summary>Opens the verification address with the code, as a person does in the browser.</summary>
+    public void OpenLink(string code, string query = "")
+    {
+        using var http = new HttpClient();
+        http.GetAsync($"{Url}/link?code={code}{query}").GetAwaiter().GetResult().EnsureSuccessStatusCode();
+    }
+
     public void Dispose()
     {
         Task.Run(() => _app.StopAsync()).GetAwaiter().GetResult();

@@ -11,10 +11,7 @@ public class StartupTests
 {
     private static readonly string CachePath = Path.Combine(DataPaths.Config, "config-cache.json");
 
-    public StartupTests()
-    {
-        foreach (var file in Directory.EnumerateFiles(DataPaths.Config)) File.Delete(file);
-    }
+    public StartupTests() => ResetState();
 
     [AvaloniaFact]
     public async Task Config_IsCachedAndUsedOffline()

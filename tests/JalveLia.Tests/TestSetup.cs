@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using JalveLia.Services;
 using JalveLia.ViewModels;
 using JalveLia.Views;
 
@@ -34,6 +35,14 @@ public static class TestSetup
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
+    /// <summary>Forgets what earlier tests left: saved settings, session and cached config.</summary>
+    public static void ResetState()
+    {
+        File.Delete(Path.Combine(DataPaths.LauncherRoot, "settings.json"));
+        AuthService.Shared.Logout();
+        foreach (var file in Directory.EnumerateFiles(DataPaths.Config)) File.Delete(file);
+    }
+
     /// <summary>Starts the program's main window as App does, and shows it.</summary>
     public static (MainWindow Window, MainViewModel Vm) Start()
     {
@@ -59,6 +68,15 @@ public static class TestSetup
     {
         await WaitFor(() => vm.Dialog is T, typeof(T).Name);
         return (T)vm.Dialog!;
+    }
+
+    /// <summary>Signs in through 个人主页 → 登录 and the stand-in's verification page.</summary>
+    public static async Task SignInAsync(StandInServer server, MainViewModel vm)
+    {
+        vm.Profile.LoginCommand.Execute(null);
+        var dialog = await DialogOf<LoginDialogViewModel>(vm);
+        server.OpenLink(dialog.UserCode);
+        await WaitFor(() => vm.Profile.IsLoggedIn && vm.Dialog == null, "the sign-in");
     }
 
     private static string FindRepoRoot()
