@@ -19,7 +19,7 @@ public sealed class GameInstaller
     /// <summary>
     /// Turning the mirror off only removes mirror sources. Official sources are always tried.
     /// </summary>
-    public bool UseMirror { get; set; } = true;
+    public static bool UseMirror { get; set; } = true;
 
     public static List<string> InstalledVersions()
     {
@@ -614,7 +614,7 @@ public sealed class GameInstaller
         catch { }
         var manifest = await GetJsonAsync(new[]
         {
-            Bmcl + "/mc/game/version_manifest_v2.json",
+            UseMirror ? Bmcl + "/mc/game/version_manifest_v2.json" : "",
             OfficialManifest
         }, ct);
         foreach (var v in J.Array(J.Node(manifest, "versions")))

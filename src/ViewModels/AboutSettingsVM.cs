@@ -236,7 +236,7 @@ namespace JalveLia.ViewModels
                 // Only index 1 means the official source; every other index is the mirror,
                 // matching how LoadFromSettings reads it back.
                 S.DownloadSource = value == 1 ? "official" : "mirror";
-                new GameInstaller().UseMirror = (value != 1);
+                GameInstaller.UseMirror = (value != 1);
                 Save();
             }
         }
@@ -313,6 +313,8 @@ namespace JalveLia.ViewModels
             _reduceMotion = S.ReduceMotion;
             _alwaysOnTop = S.AlwaysOnTop;
             _sourceIndex = S.DownloadSource == "official" ? 1 : 0;
+            // Every installer follows the saved source, including after a restart or a reset.
+            GameInstaller.UseMirror = _sourceIndex != 1;
             var resIndex = Resolutions.IndexOf(S.Resolution);
             _selectedResolution = resIndex >= 0 ? resIndex : 0;
             // An unknown stored resolution falls back to the first entry; the corrected value is
@@ -520,6 +522,8 @@ namespace JalveLia.ViewModels
         {
             Raise(nameof(PlayerName));
             await UpdateCacheSizeAsync();
+            // A pack installed meanwhile changes its row's state.
+            await RefreshPackRowsAsync(false);
         }
     }
 }
