@@ -1,11 +1,92 @@
-// Builds the stand-in's binary sample files (PNG skins and capes) from the colours in its data, so
-// no opaque binary is committed.
+// Builds the stand-in's binary sample files from text, so no opaque binary is committed: the game,
+// library, mod and pack archives from <data>/build, the JDK package around the java stand-in, and
+// PNG skins and capes from the colours in the sign-in data. Everything lands in <data>/files/gen.
+using System.Formats.Tar;
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace StandIn;
 
 public static class Build
 {
+    private static readonly string[] Archives = [".jar", ".zip", ".mrpack"];
+
+    /// <summary>
+    /// Mirrors <data>/build into files/gen: a folder named like an archive becomes that archive, a
+    /// file is copied; "{base}" and the hash placeholders are filled in, each item once the files it
+    /// names exist. Files under assets/sources are also stored as asset objects by their SHA1.
+    /// </summary>
+    public static void All(Data data, string baseUrl)
+    {
+        var source = Path.Combine(data.Root, "build");
+        var gen = Path.Combine(data.Files, "gen");
+        if (Directory.Exists(gen)) Directory.Delete(gen, true);
+        Jdk(Path.Combine(gen, "java", "jdk-21.tar.gz"), Path.Combine(AppContext.BaseDirectory, "java"));
+        var pending = Items(source).ToList();
+        while (pending.Count > 0)
+        {
+            var ready = pending.Where(item => TextsOf(item).SelectMany(Data.References).All(r => File.Exists(Path.Combine(data.Files, r)))).ToList();
+            if (ready.Count == 0) throw new InvalidOperationException("unresolved placeholders in " + pending[0]);
+            foreach (var item in ready)
+            {
+                var target = Path.Combine(gen, Path.GetRelativePath(source, item));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                if (Directory.Exists(item)) Zip(item, target, text => data.Fill(text, baseUrl));
+                else File.WriteAllText(target, data.Fill(File.ReadAllText(item), baseUrl));
+                pending.Remove(item);
+            }
+        }
+        var sources = Path.Combine(gen, "assets", "sources");
+        foreach (var file in Directory.Exists(sources) ? Directory.EnumerateFiles(sources) : [])
+        {
+            var hash = Convert.ToHexString(SHA1.HashData(File.ReadAllBytes(file))).ToLowerInvariant();
+            var target = Path.Combine(gen, "assets", "objects", hash[..2], hash);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target, true);
+        }
+    }
+
+    private static IEnumerable<string> Items(string folder)
+    {
+        foreach (var file in Directory.EnumerateFiles(folder)) yield return file;
+        foreach (var dir in Directory.EnumerateDirectories(folder))
+        {
+            if (Archives.Contains(Path.GetExtension(dir))) yield return dir;
+            else foreach (var item in Items(dir)) yield return item;
+        }
+    }
+
+    private static IEnumerable<string> TextsOf(string item) => Directory.Exists(item)
+        ? Directory.EnumerateFiles(item, "*", SearchOption.AllDirectories).Select(File.ReadAllText)
+        : [File.ReadAllText(item)];
+
+    private static void Zip(string folder, string target, Func<string, string> fill)
+    {
+        using var zip = ZipFile.Open(target, ZipArchiveMode.Create);
+        foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
+        {
+            var entry = zip.CreateEntry(Path.GetRelativePath(folder, file).Replace('\\', '/'));
+            using var stream = entry.Open();
+            stream.Write(Encoding.UTF8.GetBytes(fill(File.ReadAllText(file))));
+        }
+    }
+
+    /// <summary>A JDK package for macOS's layout whose bin/java is the java stand-in.</summary>
+    public static void Jdk(string target, string java)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        using var file = File.Create(target);
+        using var gzip = new GZipStream(file, CompressionLevel.Optimal);
+        using var tar = new TarWriter(gzip, TarEntryFormat.Pax);
+        using var script = File.OpenRead(java);
+        tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "jdk-21.0.5+11/Contents/Home/bin/java")
+        {
+            Mode = (UnixFileMode)0b111_101_101,
+            DataStream = script,
+        });
+    }
+
     /// <summary>A 64x64 skin: head, body, arms and legs filled with the account's colours.</summary>
     public static void Skin(string path, Func<string, string, uint> colour)
     {

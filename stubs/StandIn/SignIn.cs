@@ -18,7 +18,8 @@ public static class SignIn
         public string Account = "";
     }
 
-    public static void Map(WebApplication app, Data data)
+    /// <summary>Maps the sign-in routes; returns who owns a Minecraft access token, or null.</summary>
+    public static Func<string?, string?> Map(WebApplication app, Data data)
     {
         var codes = new ConcurrentDictionary<string, DeviceCode>();
         // Every issued token, keyed by itself, names its account; the prefix tells its kind.
@@ -188,6 +189,7 @@ public static class SignIn
             if (owner != null) activeCapes[owner] = "";
             return Profile(ctx, owner);
         });
+        return token => Owner(token, "mc");
     }
 
     private static IResult Page(string title, string body)

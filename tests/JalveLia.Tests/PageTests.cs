@@ -106,6 +106,5 @@ public class PageTests
         page.ClearCacheCommand.Execute(null);
         await WaitFor(() => page.CacheSize == "未知", "the cleared cache");
         Assert.Equal(("繁花梦整合包", "未安装"), (page.Modpacks[0].Name, page.Modpacks[0].Status));
-        Directory.Delete(Path.Combine(DataPaths.Jre, "jdk-test"), true);
     }
 }

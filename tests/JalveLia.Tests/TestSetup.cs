@@ -35,12 +35,22 @@ public static class TestSetup
     public static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    /// <summary>Forgets what earlier tests left: saved settings, session and cached config.</summary>
+    /// <summary>
+    /// Forgets what earlier tests left: saved settings, session, cached config, game files,
+    /// downloaded Java and the launch log.
+    /// </summary>
     public static void ResetState()
     {
         File.Delete(Path.Combine(DataPaths.LauncherRoot, "settings.json"));
+        File.Delete(Path.Combine(DataPaths.Logs, "launcher.log"));
         AuthService.Shared.Logout();
         foreach (var file in Directory.EnumerateFiles(DataPaths.Config)) File.Delete(file);
+        foreach (var dir in new[] { DataPaths.Instances, DataPaths.Versions, DataPaths.Libraries, DataPaths.Assets, DataPaths.Jre, DataPaths.Downloads })
+        {
+            foreach (var sub in Directory.EnumerateDirectories(dir)) Directory.Delete(sub, true);
+            foreach (var file in Directory.EnumerateFiles(dir)) File.Delete(file);
+        }
+        Task.Run(() => JavaService.ScanAsync(force: true)).Wait();
     }
 
     /// <summary>Starts the program's main window as App does, and shows it.</summary>
