@@ -121,7 +121,8 @@ namespace JalveLia.ViewModels
         public int SelectedJavaIndex
         {
             get => _selectedJavaIndex;
-            set { if (Set(ref _selectedJavaIndex, value)) ApplyJavaSelection(); }
+            // The box writes back while its list is being replaced; those writes are ignored.
+            set { if (!_loading && Set(ref _selectedJavaIndex, value)) ApplyJavaSelection(); }
         }
 
         public string PlayerName => string.IsNullOrWhiteSpace(S.AccountName) ? "未登录" : S.AccountName;
@@ -390,8 +391,8 @@ namespace JalveLia.ViewModels
                 // saved path is not among the scanned runtimes the box shows auto, yet S.JavaPath
                 // keeps the saved value.
                 _selectedJavaIndex = index;
-                _loading = false;
                 RaiseAll(nameof(JavaOptions), nameof(SelectedJavaIndex), nameof(JavaHint));
+                _loading = false;
             }
             catch (Exception ex) { Ui.Toast("扫描 Java 失败：" + ex.Message); }
         }

@@ -97,8 +97,12 @@ public class PageTests
         Directory.CreateDirectory(home);
         File.Copy(Path.Combine(RepoRoot, "stubs", "java"), Path.Combine(home, "java"), true);
         await JavaService.ScanAsync(force: true);
+        // A rescan on the open page keeps a picked Java that the scan does not list.
+        vm.SelectPageCommand.Execute("3");
+        vm.Settings.JavaPath = "/opt/picked/bin/java";
         page.ScanJavaCommand.Execute(null);
         await WaitFor(() => page.JavaOptions.Any(o => o.StartsWith("Java 21")), "the scanned Java 21");
+        Assert.Equal("/opt/picked/bin/java", vm.Settings.JavaPath);
 
         File.WriteAllBytes(Path.Combine(DataPaths.Downloads, "old.zip"), new byte[2048]);
         page.SetSection("download");
