@@ -14,14 +14,6 @@ public class LaunchTests
 
     public LaunchTests() => ResetState();
 
-    private static async Task<MainViewModel> StartAsync(StandInServer server)
-    {
-        server.Edit("api/config.json", c => c["announcement"]!["enabled"] = false);
-        var (_, vm) = Start();
-        await WaitFor(() => vm.Home.StatusText == "在线" && vm.SettingsPage.Modpacks.Count == 1, "the start");
-        return vm;
-    }
-
     private static async Task InstallAsync(MainViewModel vm)
     {
         vm.SettingsPage.Modpacks[0].Command!.Execute(null);
@@ -33,7 +25,7 @@ public class LaunchTests
     public async Task Launch_DownloadsJava_InstallsThePack_StartsTheGame()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         await SignInAsync(server, vm);
         vm.Home.LaunchCommand.Execute(null);
         var java = await DialogOf<JavaDialogViewModel>(vm);
@@ -59,7 +51,7 @@ public class LaunchTests
         {
             ["name"] = "QuasaTia", ["reason"] = "使用透视", ["expires"] = "", ["permanent"] = true,
         }));
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         await SignInAsync(server, vm);
         vm.Home.LaunchCommand.Execute(null);
         var notice = await DialogOf<MessageDialogViewModel>(vm);
@@ -75,7 +67,7 @@ public class LaunchTests
     public async Task Install_CancelReinstallAndBadHash()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         var page = vm.SettingsPage;
 
         page.Modpacks[0].Command!.Execute(null);
@@ -114,7 +106,7 @@ public class LaunchTests
     public async Task OfficialSource_AsksNoMirror()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         vm.SettingsPage.SourceIndex = 1;
         GameInstaller.UseMirror = true; // as in a new process, before the saved source is read
         var (_, restarted) = Start();

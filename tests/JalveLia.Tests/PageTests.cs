@@ -13,19 +13,11 @@ public class PageTests
     public PageTests() => ResetState();
 
     /// <summary>Starts the program against a stand-in whose announcement is already off.</summary>
-    private static async Task<MainViewModel> StartAsync(StandInServer server)
-    {
-        server.Edit("api/config.json", c => c["announcement"]!["enabled"] = false);
-        var (_, vm) = Start();
-        await WaitFor(() => vm.Home.StatusText == "在线" && vm.Changelog.Releases.Count > 0, "the pages");
-        return vm;
-    }
-
     [AvaloniaFact]
     public async Task Home_ShowsStatusWorldsAndPack()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         var home = vm.Home;
         Assert.Equal(("繁花梦", "mc.fanhua.example", "26.3"), (home.ServerName, home.AddressText, home.VersionChip));
         Assert.Equal(("7", "/ 40 在线"), (home.OnlineText, home.OnlineSub));
@@ -46,7 +38,7 @@ public class PageTests
     public async Task Changelog_AndUpdateCheckOnDemand()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         var current = vm.Changelog.Releases[0];
         Assert.Equal(("1.4.0", true, "新增"), (current.Version, current.IsCurrent, current.Items[0].TypeText));
 
@@ -65,7 +57,7 @@ public class PageTests
     public async Task About_DiagnosticsShowVersionAndPaths()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         var text = vm.About.DiagnosticsText;
         Assert.Contains("1.4.0", text);
         Assert.Contains("数据目录: " + DataPaths.Root, text);
@@ -76,7 +68,7 @@ public class PageTests
     public async Task Settings_SaveAtOnce_ResetAndTools()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         var page = vm.SettingsPage;
         page.MemoryValue = 6100;
         page.SelectedResolution = 3;

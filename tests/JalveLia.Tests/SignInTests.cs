@@ -12,19 +12,11 @@ public class SignInTests
 {
     public SignInTests() => ResetState();
 
-    private static async Task<MainViewModel> StartAsync(StandInServer server)
-    {
-        server.Edit("api/config.json", c => c["announcement"]!["enabled"] = false);
-        var (_, vm) = Start();
-        await WaitFor(() => vm.Home.StatusText == "在线", "the start");
-        return vm;
-    }
-
     [AvaloniaFact]
     public async Task SignIn_ShowsThePlayerAndSurvivesARestart()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         vm.Profile.LoginCommand.Execute(null);
         var dialog = await DialogOf<LoginDialogViewModel>(vm);
         Assert.Equal(server.Url + "/link", dialog.VerificationUri);
@@ -48,7 +40,7 @@ public class SignInTests
     public async Task Cancel_EndsQuietly_AndADeclineInAMessage()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         var login = vm.Coordinator.LoginAsync();
         (await DialogOf<LoginDialogViewModel>(vm)).CancelCommand.Execute(null);
         Assert.Null(await login);
@@ -67,7 +59,7 @@ public class SignInTests
     public async Task Profile_CapesRefreshAndLogout()
     {
         using var server = new StandInServer();
-        var vm = await StartAsync(server);
+        var vm = await StartQuietAsync(server);
         await SignInAsync(server, vm);
         var profile = vm.Profile;
 

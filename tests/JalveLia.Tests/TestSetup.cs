@@ -61,6 +61,15 @@ public static class TestSetup
         return (window, (MainViewModel)window.DataContext!);
     }
 
+    /// <summary>Starts against the stand-in with its announcement off, once the pages have loaded.</summary>
+    public static async Task<MainViewModel> StartQuietAsync(StandInServer server)
+    {
+        server.Edit("api/config.json", c => c["announcement"]!["enabled"] = false);
+        var (_, vm) = Start();
+        await WaitFor(() => vm.Home.StatusText == "在线" && vm.Changelog.Releases.Count > 0 && vm.SettingsPage.Modpacks.Count > 0, "the start");
+        return vm;
+    }
+
     /// <summary>Runs the UI thread until the condition holds, for at most 20 s.</summary>
     public static async Task WaitFor(Func<bool> condition, string what)
     {
