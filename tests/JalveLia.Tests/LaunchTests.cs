@@ -30,7 +30,9 @@ public class LaunchTests
         vm.Home.LaunchCommand.Execute(null);
         var java = await DialogOf<JavaDialogViewModel>(vm);
         java.DownloadCommand.Execute(null);
-        await WaitFor(() => !vm.Home.IsLaunching && File.Exists(LauncherLog) && File.ReadAllText(LauncherLog).Contains("[stand-in java]"), "the game");
+        // The home page's pack status follows from the status refresh that the launch starts and does not await.
+        await WaitFor(() => !vm.Home.IsLaunching && File.Exists(LauncherLog) && File.ReadAllText(LauncherLog).Contains("[stand-in java]")
+            && vm.Home.PackStatus == "已安装", "the game");
 
         var log = File.ReadAllLines(LauncherLog);
         var command = log.Single(l => l.StartsWith("[cmd] "));
@@ -39,7 +41,7 @@ public class LaunchTests
         Assert.Contains("--accessToken *** ", command);
         Assert.EndsWith("--width 1280 --height 720 --quickPlayMultiplayer mc.fanhua.example:25565", command);
         Assert.Contains(log, l => l.StartsWith("[stand-in java] started in " + DataPaths.InstanceDir("fanhua") + " with"));
-        Assert.Equal(("已安装", 21), (vm.Home.PackStatus, SettingsStore.Load().JavaMajor));
+        Assert.Equal(21, SettingsStore.Load().JavaMajor);
         Assert.Equal("刚刚", vm.Profile.LastLaunchText);
     }
 

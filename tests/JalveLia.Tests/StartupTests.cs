@@ -23,9 +23,9 @@ public class StartupTests
             await WaitFor(() => File.Exists(CachePath) && vm.Home.ServerName == "繁花梦", "the config");
         }
         var (_, offline) = Start();
-        await WaitFor(() => offline.Home.StatusText == "离线", "the offline start");
+        // The changelog loads after the home page, further on in the start that App does not await.
+        await WaitFor(() => offline.Home.StatusText == "离线" && offline.Changelog.Releases.Count == 3, "the offline start");
         Assert.Equal("繁花梦", offline.Home.ServerName);
-        Assert.Equal(3, offline.Changelog.Releases.Count);
 
         File.Delete(CachePath);
         var (_, bare) = Start();
@@ -81,8 +81,8 @@ public class StartupTests
         server.Edit("api/config.json", c => c["mac"]!["latestVersion"] = "1.5.0");
         var (_, vm) = Start();
         (await DialogOf<MessageDialogViewModel>(vm)).Close(1);
-        await WaitFor(() => vm.IsUpdateVisible, "the banner");
-        Assert.Equal("发现新版本 v1.5.0", vm.ToastText);
+        // The toast is posted to the UI thread after the banner is set.
+        await WaitFor(() => vm.IsUpdateVisible && vm.ToastText == "发现新版本 v1.5.0", "the banner and its toast");
         await Task.Delay(300);
         Assert.Null(vm.Dialog);
 
