@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
@@ -8,6 +9,7 @@ using JalveLia.Views;
 
 [assembly: AvaloniaTestApplication(typeof(JalveLia.Tests.TestSetup))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: JalveLia.Tests.OwnUiContext]
 
 namespace JalveLia.Tests;
 
@@ -103,5 +105,19 @@ public static class TestSetup
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "data"))) dir = dir.Parent;
         return dir?.FullName ?? throw new DirectoryNotFoundException("stubs/data");
+    }
+}
+
+/// <summary>
+/// Runs each UI test on the context of its own dispatcher. The headless session can leave the
+/// thread on the context of an earlier test's dispatcher, which is shut down; a test that started
+/// there waited forever for the work its view models had posted to it.
+/// </summary>
+public sealed class OwnUiContextAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+{
+    public override void Before(MethodInfo methodUnderTest)
+    {
+        if (SynchronizationContext.Current is AvaloniaSynchronizationContext)
+            SynchronizationContext.SetSynchronizationContext(new AvaloniaSynchronizationContext(DispatcherPriority.Normal));
     }
 }
