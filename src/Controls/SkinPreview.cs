@@ -120,8 +120,9 @@ public class SkinPreview : Control
         Part(4, 52, 4, 12, 8, 20);      // left leg (outer layer)
         Part(20, 20, 8, 12, 4, 8);      // torso
         Part(20, 36, 8, 12, 4, 8);      // torso (outer layer)
-        Part(44, 20, armWidth, 12, 0, 8);            // right arm
-        Part(44, 36, armWidth, 12, 0, 8);            // right arm (outer layer)
+        // The right arm ends where the torso starts, so a slim arm begins one unit further in.
+        Part(44, 20, armWidth, 12, 4 - armWidth, 8); // right arm
+        Part(44, 36, armWidth, 12, 4 - armWidth, 8); // right arm (outer layer)
         Part(36, 52, armWidth, 12, 12, 8);           // left arm
         Part(52, 52, armWidth, 12, 12, 8);           // left arm (outer layer)
         Part(8, 8, 8, 8, 4, 0);         // head

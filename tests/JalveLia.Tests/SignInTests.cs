@@ -1,5 +1,10 @@
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using JalveLia.Controls;
 using JalveLia.Services;
 using JalveLia.ViewModels;
 using Xunit;
@@ -77,6 +82,20 @@ public class SignInTests
         await WaitFor(() => !profile.IsLoggedIn, "the logout");
         Assert.Equal("未登录", vm.AccountName);
         Assert.Null(AuthService.Shared.LoadSaved());
+    }
+
+    [AvaloniaFact]
+    public void SlimSkin_ArmsMeetTheTorso_AndTheFigureIsCentred()
+    {
+        var skin = Path.Combine(DataRoot, "slim-skin.png");
+        StandIn.Build.Png(skin, 64, 64, (_, _) => 0xFFD0507A);
+        // At scale 10 each figure unit is ten pixels; row 150 crosses the arms and the torso.
+        var window = new Window { Width = 160, Height = 320, Background = Brushes.White, Content = new SkinPreview { SkinPath = skin, Slim = true } };
+        window.Show();
+        using var frame = window.CaptureRenderedFrame()!.Lock();
+        var row = string.Concat(Enumerable.Range(0, 16).Select(unit =>
+            (Marshal.ReadInt32(frame.Address, 150 * frame.RowBytes + (unit * 10 + 5) * 4) & 0xFFFFFF) == 0xFFFFFF ? '.' : '#'));
+        Assert.Equal(".##############.", row);
     }
 
     [Fact]

@@ -34,8 +34,9 @@ public static class TestSetup
         Environment.SetEnvironmentVariable("BRAVELIO_UPSTREAM_BASE", "http://127.0.0.1:9");
     }
 
+    /// <summary>Skia draws the frames, so a test can read what a control drew.</summary>
     public static AppBuilder BuildAvaloniaApp()
-        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     /// <summary>
     /// Forgets what earlier tests left: saved settings, session, cached config, game files,
