@@ -65,7 +65,7 @@ public sealed class GameInstaller
     {
         var manifest = await GetJsonAsync(new[]
         {
-            Bmcl + "/mc/game/version_manifest_v2.json",
+            UseMirror ? Bmcl + "/mc/game/version_manifest_v2.json" : "",
             OfficialManifest
         }, ct);
         var list = new List<string>();
@@ -205,13 +205,15 @@ public sealed class GameInstaller
         var map = J.Node(JsonNode.Parse(text), "objects") as JsonObject;
         if (map is null) return 0;
         var targets = new List<(string Hash, long Size)>();
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         long totalBytes = 0;
         foreach (var kv in map)
         {
             var hash = J.Str(J.Node(kv.Value, "hash"), "");
             var size = J.Long(J.Node(kv.Value, "size"), 0L);
-            // Entries without a valid hash are skipped and are not counted as missing.
-            if (!IsSha1(hash)) continue;
+            // Entries without a valid hash are skipped and are not counted as missing. Names that
+            // share a hash share one object file, so it is fetched once.
+            if (!IsSha1(hash) || !seen.Add(hash)) continue;
             // Negative sizes are clamped to zero so they cannot shrink the total.
             targets.Add((hash, Math.Max(0L, size)));
             totalBytes += Math.Max(0L, size);
@@ -637,6 +639,8 @@ public sealed class GameInstaller
                 var text = await _http.GetStringAsync(url, ct);
                 if (!string.IsNullOrWhiteSpace(text)) return JsonNode.Parse(text);
             }
+            // The caller's cancellation ends the fetch; a timeout still moves on to the next URL.
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch { }
         }
         return null;

@@ -163,18 +163,25 @@ public sealed class ModpackService
         }
 
         // 2) 暂存区直接 rename 成 instance/<id>/
-        Directory.Move(staging, instanceDir);
+        try { Directory.Move(staging, instanceDir); }
+        catch
+        {
+            // The old instance goes back into place, so a failed rename loses nothing.
+            if (Directory.Exists(backup) && !Directory.Exists(instanceDir)) Directory.Move(backup, instanceDir);
+            throw;
+        }
 
         // 3) 把备份区里的存档与设置接回新 instance/<id>/（重装时玩家的内容不丢）
         if (Directory.Exists(backup))
         {
+            var restored = true;
             // Player folders are merged in without overwriting files the new pack ships.
             foreach (var rel in new[] { "saves", "screenshots", "resourcepacks", "shaderpacks" })
             {
                 var src = Path.Combine(backup, rel);
                 if (!Directory.Exists(src)) continue;
                 var dst = Path.Combine(instanceDir, rel);
-                try { CopyDirectory(src, dst, overwrite: false); } catch { }
+                try { CopyDirectory(src, dst, overwrite: false); } catch { restored = false; }
             }
             // These two files come back from the backup with overwrite on, so the player's
             // settings and server list replace the pack defaults.
@@ -182,10 +189,11 @@ public sealed class ModpackService
             {
                 var src = Path.Combine(backup, f);
                 if (!File.Exists(src)) continue;
-                try { File.Copy(src, Path.Combine(instanceDir, f), overwrite: true); } catch { }
+                try { File.Copy(src, Path.Combine(instanceDir, f), overwrite: true); } catch { restored = false; }
             }
-            // The backup is deleted only after the restore. A failed delete is ignored.
-            try { Directory.Delete(backup, true); } catch { }
+            // The backup is deleted only after a full restore; after a failed one it stays, so no
+            // save is lost. A failed delete is ignored.
+            if (restored) try { Directory.Delete(backup, true); } catch { }
         }
 
         // 4) 写清单
@@ -276,7 +284,9 @@ public sealed class ModpackService
             // target are dropped as well.
             if (!dest.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal)) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            try { e.ExtractToFile(dest, true); } catch { }
+            // A file that fails to extract fails the install, so it is never recorded as complete.
+            try { e.ExtractToFile(dest, true); }
+            catch (Exception ex) { throw new IOException("整合包文件解包失败：" + rel + "（" + ex.Message + "）", ex); }
         }
         // 若整合包把真正的内容包在 minecraft/ 子目录里：把它的内容提上来
         var nested = Path.Combine(target, "minecraft");
@@ -316,7 +326,8 @@ public sealed class ModpackService
             var rel = Path.GetRelativePath(source, f);
             var dest = Path.Combine(target, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            File.Copy(f, dest, overwrite);
+            // Without overwrite, a file already at the target is kept and the copy goes on.
+            if (overwrite || !File.Exists(dest)) File.Copy(f, dest, overwrite);
         }
     }
 

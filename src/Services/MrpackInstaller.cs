@@ -60,13 +60,14 @@ public sealed class MrpackInstaller
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 var n = Interlocked.Increment(ref done);
                 // There are up to three attempts (0, 1, 2), 500 ms apart, and each passes
-                // maxAttempts: 4 to the client. A hash mismatch counts as a failed attempt.
-                // Cancellation is rethrown at once rather than retried.
+                // maxAttempts: 4 to the client. Each attempt takes the next listed address in
+                // turn, so a dead first address leaves the others to try. A hash mismatch counts
+                // as a failed attempt. Cancellation is rethrown at once rather than retried.
                 for (var attempt = 0; ; attempt++)
                 {
                     try
                     {
-                        await _api.DownloadFileAsync(file.Urls.First(), dest, null, ct, maxAttempts: 4);
+                        await _api.DownloadFileAsync(file.Urls[attempt % file.Urls.Count], dest, null, ct, maxAttempts: 4);
                         if (!await VerifyAsync(dest, file.Sha512, file.Sha1, ct))
                             throw new IOException("哈希校验失败");
                         break;
@@ -118,8 +119,9 @@ public sealed class MrpackInstaller
             if (!target.StartsWith(stagingFull + Path.DirectorySeparatorChar, StringComparison.Ordinal)) continue;
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // With overwrite on, an override replaces a downloaded file at the same path. An entry
-            // that fails to extract is passed over and the loop continues.
-            try { entry.ExtractToFile(target, overwrite: true); } catch { }
+            // that fails to extract fails the install.
+            try { entry.ExtractToFile(target, overwrite: true); }
+            catch (Exception ex) { throw new IOException("铺 overrides 失败：" + rel + "（" + ex.Message + "）", ex); }
         }
 
         progress?.Report(new GameInstallProgress("pack", to, "整合包文件就绪", total, total));

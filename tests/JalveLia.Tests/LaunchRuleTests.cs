@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using JalveLia.Models;
 using JalveLia.Services;
@@ -148,6 +149,75 @@ public class LaunchRuleTests
         Assert.False(File.Exists(Path.Combine(DataPaths.Instances, "escaped.txt")));
         Assert.False(File.Exists(Path.Combine(DataPaths.GameRoot, "escaped2.txt")));
         Assert.Equal("client", ModpackService.GetInstalled("zipped")!.Format);
+    }
+
+    [Fact]
+    public async Task Mrpack_TriesTheNextAddressWhenTheFirstIsDead()
+    {
+        using var server = new StandInServer();
+        var root = Path.Combine(TestSetup.DataRoot, "mrpack-" + Guid.NewGuid().ToString("N"));
+        var archive = Zip(Path.Combine(root, "p.mrpack"), "overrides/config/ok.txt");
+        var index = new JsonObject
+        {
+            ["files"] = new JsonArray(new JsonObject
+            {
+                ["path"] = "mods/bloom.jar",
+                ["downloads"] = new JsonArray("http://127.0.0.1:9/bloom.jar", server.Url + "/files/gen/mods/bloom-1.0.0.jar"),
+            }),
+        };
+        await new MrpackInstaller(new ApiClient()).InstallAsync(archive, index, Path.Combine(root, "staging"), null, 0, 100, default);
+        Assert.True(File.Exists(Path.Combine(root, "staging", "mods", "bloom.jar")));
+    }
+
+    [Fact]
+    public async Task Reinstall_KeepsThePlayersFilesBesideThePacksOwn()
+    {
+        using var server = new StandInServer();
+        Zip(Path.Combine(server.DataDir, "files", "merge.zip"), "minecraft/mods/a.jar", "minecraft/resourcepacks/fanhua.zip");
+        var pack = new ModpackInfo { Id = "merged", Name = "M", McVersion = "26.3", Version = "1", DownloadUrl = "/files/merge.zip" };
+        await new ModpackService().InstallAsync(pack, null, default);
+        var instance = DataPaths.InstanceDir("merged");
+        // A folder pack of the player's own beside the file pack that the pack ships too.
+        Directory.CreateDirectory(Path.Combine(instance, "resourcepacks", "mine"));
+        File.WriteAllText(Path.Combine(instance, "resourcepacks", "mine", "pack.mcmeta"), "{}");
+
+        await new ModpackService().InstallAsync(pack, null, default);
+        Assert.True(File.Exists(Path.Combine(instance, "resourcepacks", "mine", "pack.mcmeta")));
+        Assert.Empty(Directory.EnumerateDirectories(DataPaths.Instances, ".backup-merged-*"));
+    }
+
+    [Fact]
+    public async Task ClientZipPack_AnEntryThatFailsToExtractFailsTheInstall()
+    {
+        using var server = new StandInServer();
+        var path = Zip(Path.Combine(server.DataDir, "files", "bzip.zip"), "minecraft/mods/a.jar");
+        // Compression method 12 (BZip2) in the central directory, which .NET cannot unpack.
+        var bytes = File.ReadAllBytes(path);
+        var central = bytes.AsSpan().IndexOf("PK\u0001\u0002"u8);
+        bytes[central + 10] = 12;
+        File.WriteAllBytes(path, bytes);
+        var pack = new ModpackInfo { Id = "bzip", Name = "B", McVersion = "26.3", Version = "1", DownloadUrl = "/files/bzip.zip" };
+        var ex = await Assert.ThrowsAsync<IOException>(() => new ModpackService().InstallAsync(pack, null, default));
+        Assert.StartsWith("整合包文件解包失败：minecraft/mods/a.jar", ex.Message);
+        Assert.Null(ModpackService.GetInstalled("bzip"));
+    }
+
+    [Fact]
+    public async Task Install_FetchesAnAssetObjectThatTwoNamesShareOnce()
+    {
+        TestSetup.ResetState();
+        using var server = new StandInServer();
+        var index = Path.Combine(server.DataDir, "files", "gen", "assets", "indexes", "26.3.json");
+        server.Edit("files/gen/assets/indexes/26.3.json", i => i["objects"]!["minecraft/lang/zh_tw.json"] = i["objects"]!["minecraft/lang/zh_cn.json"]!.DeepClone());
+        server.Edit("files/gen/versions/26.3/26.3.json", v =>
+        {
+            v["assetIndex"]!["sha1"] = Convert.ToHexString(SHA1.HashData(File.ReadAllBytes(index))).ToLowerInvariant();
+            v["assetIndex"]!["size"] = new FileInfo(index).Length;
+        });
+        var hash = (string)JsonNode.Parse(File.ReadAllText(index))!["objects"]!["minecraft/lang/zh_cn.json"]!["hash"]!;
+        await new GameInstaller().InstallVanillaAsync("26.3", null, default);
+        Assert.Single(File.ReadLines(Path.Combine(server.DataDir, "requests.log")), l => l.StartsWith("GET ") && l.EndsWith(hash));
+        Assert.False(File.Exists(Path.Combine(DataPaths.Logs, "assets-error.log")));
     }
 
     [Theory]
