@@ -42,8 +42,19 @@ public sealed class JavaDialogViewModel : DialogViewModel
         Subtitle = $"当前版本需要 Java {requiredMajor} 或更高版本。可以自动下载，也可以指定本机已有的 JDK。";
         Glyph = "☕";
 
-        // Confirm does nothing until a runtime is selected.
-        ConfirmCommand = new RelayCommand(() => { if (Selected != null) Close(1); });
+        // Confirm does nothing until a runtime is selected, and a too-old one is refused like a
+        // picked file; an accepted one becomes the result.
+        ConfirmCommand = new RelayCommand(() =>
+        {
+            if (Selected == null) return;
+            if (Selected.Major < RequiredMajor)
+            {
+                Status = $"所选 Java 版本过低（Java {Selected.Major}），需要 Java {RequiredMajor} 或更高。";
+                return;
+            }
+            ResultJavaPath = Selected.Path; ResultMajor = Selected.Major;
+            Close(1);
+        });
         DownloadCommand = new RelayCommand(() => _ = DownloadAsync());
         RescanCommand = new RelayCommand(() => _ = RescanAsync());
         PickCommand = new RelayCommand(() => _ = PickAsync());

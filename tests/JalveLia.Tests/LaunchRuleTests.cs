@@ -1,8 +1,10 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
 using JalveLia.Models;
 using JalveLia.Services;
+using JalveLia.ViewModels;
 using Xunit;
 
 namespace JalveLia.Tests;
@@ -218,6 +220,23 @@ public class LaunchRuleTests
         await new GameInstaller().InstallVanillaAsync("26.3", null, default);
         Assert.Single(File.ReadLines(Path.Combine(server.DataDir, "requests.log")), l => l.StartsWith("GET ") && l.EndsWith(hash));
         Assert.False(File.Exists(Path.Combine(DataPaths.Logs, "assets-error.log")));
+    }
+
+    [AvaloniaFact]
+    public async Task JavaDialog_ConfirmTakesTheSelectedRuntime_NotATooOldOne()
+    {
+        var dialog = new JavaDialogViewModel(21);
+        var closed = -1;
+        dialog.CloseRequested += r => closed = r;
+        await TestSetup.WaitFor(() => !dialog.Busy, "the scan");
+
+        dialog.Selected = new JavaRuntime("/opt/jdk-17/bin/java", "17.0.9", 17, "PATH");
+        dialog.ConfirmCommand.Execute(null);
+        Assert.Equal((-1, "所选 Java 版本过低（Java 17），需要 Java 21 或更高。"), (closed, dialog.Status));
+
+        dialog.Selected = new JavaRuntime("/opt/jdk-21/bin/java", "21.0.5", 21, "PATH");
+        dialog.ConfirmCommand.Execute(null);
+        Assert.Equal((1, "/opt/jdk-21/bin/java", 21), (closed, dialog.ResultJavaPath, dialog.ResultMajor));
     }
 
     [Theory]
