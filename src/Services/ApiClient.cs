@@ -759,6 +759,12 @@ public sealed class ApiClient
                 FileMode mode = have > 0 && res.StatusCode == HttpStatusCode.PartialContent
                     ? FileMode.Append
                     : FileMode.Create;
+                // Bytes kept from an earlier run count toward progress like newly read ones.
+                if (mode == FileMode.Append)
+                {
+                    AddProgress(have);
+                }
+
                 FileStream output = new FileStream(seg.Path, mode, FileAccess.Write, FileShare.None, 1048576, true);
                 await using (output)
                 {

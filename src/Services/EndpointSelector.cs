@@ -101,7 +101,7 @@ public static class EndpointSelector
         var c = await GetAsync(force: true);
         // GetAsync never stores its result; this is the only place a probe result fills the memory
         // cache.
-        _cached = c; _cachedAt = c.At;
+        lock (Gate) { _cached = c; _cachedAt = c.At; }
         try { System.IO.Directory.CreateDirectory(DataPaths.Config);
               System.IO.File.WriteAllText(CacheFile, JsonSerializer.Serialize(c, JsonOptions.Indented)); } catch { }
         return c;

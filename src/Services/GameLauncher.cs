@@ -194,13 +194,16 @@ public static class GameLauncher
         return proc;
     }
 
+    private static readonly object LogLock = new();
+
     private static void AppendLog(string path, string? line)
     {
         // A null line marks end of stream. Empty lines are dropped as well.
         if (string.IsNullOrEmpty(line)) return;
         try
         {
-            File.AppendAllText(path, line + Environment.NewLine, new UTF8Encoding(false));
+            // stdout and stderr arrive on separate threads; one writer at a time keeps both.
+            lock (LogLock) File.AppendAllText(path, line + Environment.NewLine, new UTF8Encoding(false));
         }
         catch { /* best effort */ }
     }

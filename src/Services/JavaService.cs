@@ -308,12 +308,15 @@ public static class JavaService
             using var proc = Process.Start(psi);
             if (proc != null)
             {
-                await proc.WaitForExitAsync(ct);
+                // A cancel stops tar too, so it never writes into a folder being cleaned up.
+                try { await proc.WaitForExitAsync(ct); }
+                catch (OperationCanceledException) { try { proc.Kill(true); } catch { } throw; }
                 // A start failure or a non-zero exit falls through to managed extraction. That
                 // extraction overwrites anything tar left behind.
                 if (proc.ExitCode == 0) return targetDir;
             }
         }
+        catch (OperationCanceledException) { throw; }
         catch { }
         // 回退：.NET Tar.
         await using var file = File.OpenRead(archive);

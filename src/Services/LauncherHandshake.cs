@@ -26,6 +26,9 @@ public static class LauncherHandshake
         if (host.Length == 0) host = "launcher-server.example";
         if (host.Contains("://", StringComparison.Ordinal))
             host = new Uri(host).Host;
+        // A bracketed IPv6 literal keeps its brackets and loses only the port after them.
+        else if (host.StartsWith('['))
+            host = host[..(host.IndexOf(']') + 1)];
         else if (host.Contains(':'))
             host = host.Split(':')[0];
         // With no explicit URL, the plain-HTTP fallback is allowed only for a loopback host, so

@@ -288,10 +288,12 @@ public sealed class HomeViewModel : PageViewModel
         if (!await _main.EnsureCanLaunchAsync()) return;
         IsLaunching = true;
         LaunchText = "启动中…";
+        Raise(nameof(LaunchText));
         try
         {
             var launched = await _main.Coordinator.LaunchAsync(() => _main.GetConfigAsync(false));
-            if (launched) LaunchText = "已启动";
+            // Raised here, so it shows until the refresh below brings back the reset text.
+            if (launched) { LaunchText = "已启动"; Raise(nameof(LaunchText)); }
         }
         catch (Exception ex)
         {
@@ -326,6 +328,6 @@ public sealed class HomeViewModel : PageViewModel
             nameof(ServerName), nameof(ServerSubtitle), nameof(VersionChip), nameof(StatusText),
             nameof(OnlineText), nameof(OnlineSub), nameof(MaxText), nameof(LatencyText), nameof(LatencySub),
             nameof(WorldsVisible), nameof(PackName), nameof(PackMeta), nameof(PackStatus), nameof(PackButtonText),
-            nameof(PackVisible), nameof(PackInstalled));
+            nameof(PackVisible), nameof(PackInstalled), nameof(StatusBrush), nameof(LatencyBrush));
     }
 }
