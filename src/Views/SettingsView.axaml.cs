@@ -7,22 +7,20 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.Templates;
-using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 
 namespace JalveLia.Views;
 
 public partial class SettingsView : UserControl
 {
-    public SettingsView() => PopulateLayout(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), this);
+    public SettingsView() => PopulateLayout(this);
 
     /// <summary>
     /// Builds the whole settings page in code and installs it as the view's content. Every binding
     /// is a string path resolved against the DataContext at runtime, so renaming a view-model
-    /// property or command breaks it silently: the control just shows nothing or does nothing. The
-    /// service provider is not needed by the modpack item template, which builds rows in code.
+    /// property or command breaks it silently: the control just shows nothing or does nothing.
     /// </summary>
-    private static unsafe void PopulateLayout(IServiceProvider serviceProvider, SettingsView view)
+    private static void PopulateLayout(SettingsView view)
     {
         // Title column takes the remaining width and the reset button sizes to its content. The
         // button's foreground is a dynamic resource, so a theme switch recolours it without
