@@ -77,7 +77,7 @@ public sealed class ApiClient
 
     public async Task<JsonNode?> GetJsonAsync(string path, CancellationToken ct = default)
     {
-        using HttpResponseMessage res = await _http.GetAsync(this.BaseUrl + path, ct);
+        using HttpResponseMessage res = await _http.GetAsync(BaseUrl + path, ct);
         res.EnsureSuccessStatusCode();
         string text = await res.Content.ReadAsStringAsync(ct);
         // An empty body yields null instead of a parse exception. Non-success statuses throw
@@ -354,7 +354,7 @@ public sealed class ApiClient
 
     public async Task<PlayerStats> GetPlayerStatsAsync(string name, CancellationToken ct = default)
     {
-        PlayerStats stats = new PlayerStats { };
+        PlayerStats stats = new PlayerStats();
         if (string.IsNullOrWhiteSpace(name))
         {
             return stats;
@@ -375,8 +375,7 @@ public sealed class ApiClient
             stats.PlaytimeSeconds = J.Long(J.Node(root, "playtimeSeconds"), 0L);
             stats.TodaySeconds = J.Long(J.Node(root, "todaySeconds"), 0L);
             stats.WeekSeconds = J.Long(J.Node(root, "weekSeconds"), 0L);
-            DateTime fp;
-            if (DateTime.TryParse(J.Str(J.Node(root, "firstPlayed"), ""), out fp))
+            if (DateTime.TryParse(J.Str(J.Node(root, "firstPlayed"), ""), out DateTime fp))
             {
                 // The first-played time is converted to local time for display.
                 stats.FirstPlayed = fp.ToLocalTime();
@@ -628,7 +627,7 @@ public sealed class ApiClient
 
             long total = res.Content.Headers.ContentLength ?? -1;
             // Ranges count as supported here only when the server answered 206.
-            return (total > 1 ? total : total, total > 0 && res.StatusCode == HttpStatusCode.PartialContent);
+            return (total, total > 0 && res.StatusCode == HttpStatusCode.PartialContent);
         }
         catch
         {
@@ -668,8 +667,7 @@ public sealed class ApiClient
         FileMode mode = existing > 0 && res.StatusCode == HttpStatusCode.PartialContent
             ? FileMode.Append
             : FileMode.Create;
-        Stream input = await res.Content.ReadAsStreamAsync(ct);
-        await using Stream inputForDispose = input;
+        await using Stream input = await res.Content.ReadAsStreamAsync(ct);
         FileStream output = new FileStream(destPath, mode, FileAccess.Write, FileShare.None, 81920, true);
         await using (output)
         {
@@ -752,8 +750,7 @@ public sealed class ApiClient
                 req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(seg.Start + have, seg.End);
                 using HttpResponseMessage res = await _downloadHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
                 res.EnsureSuccessStatusCode();
-                Stream input = await res.Content.ReadAsStreamAsync(ct);
-                await using Stream inputForDispose = input;
+                await using Stream input = await res.Content.ReadAsStreamAsync(ct);
                 // Append only when there are earlier bytes and the server answered 206 to the
                 // range; otherwise the segment file is created anew.
                 FileMode mode = have > 0 && res.StatusCode == HttpStatusCode.PartialContent

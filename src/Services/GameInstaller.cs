@@ -288,10 +288,10 @@ public sealed class GameInstaller
             }
             finally
             {
-                var c = Interlocked.Increment(ref completed);
+                Interlocked.Increment(ref completed);
                 // Size is added even when the download failed, so the bar still reaches the end of
                 // its range.
-                var d = Interlocked.Add(ref done, item.Size);
+                Interlocked.Add(ref done, item.Size);
                 Report();
                 gate.Release();
             }
@@ -440,7 +440,7 @@ public sealed class GameInstaller
             ct.ThrowIfCancellationRequested();
             var n = Interlocked.Increment(ref done);
             var p = from + (to - from) * n / Math.Max(1, total);
-            progress?.Report(new GameInstallProgress("natives", p, $"解压 natives…", n, total));
+            progress?.Report(new GameInstallProgress("natives", p, "解压 natives…", n, total));
             try
             {
                 // The macOS natives jar is also queued as a plain library, so it is usually

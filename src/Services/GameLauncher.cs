@@ -29,7 +29,7 @@ public static class GameLauncher
     {
         if (string.IsNullOrWhiteSpace(o.VersionId))
             throw new InvalidOperationException("未选择游戏版本");
-        if (!JalveLia.Services.GameInstaller.IsInstalled(o.VersionId))
+        if (!GameInstaller.IsInstalled(o.VersionId))
             throw new InvalidOperationException($"版本 {o.VersionId} 尚未安装，请先准备整合包");
 
         long totalMb = PlatformInfo.TotalPhysicalMb();
@@ -285,15 +285,15 @@ public static class GameLauncher
         foreach (var node in chain)
         foreach (var lib in J.Array(J.Node(node, "libraries")))
         {
-            if (!JalveLia.Services.GameInstaller.RulesAllow(J.Node(lib, "rules"))) continue;
+            if (!GameInstaller.RulesAllow(J.Node(lib, "rules"))) continue;
             var path = J.Str(J.Node(J.Node(J.Node(lib, "downloads"), "artifact"), "path"), "");
             if (string.IsNullOrWhiteSpace(path)) path = PathFromName(J.Str(J.Node(lib, "name"), ""));
             if (string.IsNullOrWhiteSpace(path)) continue;
 
-            var full = JalveLia.Services.GameInstaller.SafeLibraryPath(path);
+            var full = GameInstaller.SafeLibraryPath(path);
             if (full == null) continue;
-            if (JalveLia.Services.GameInstaller.IsForeignArchNatives(full, PlatformInfo.IsArm64)) continue;
-            if (JalveLia.Services.GameInstaller.IsForeignPlatformNatives(full)) continue;
+            if (GameInstaller.IsForeignArchNatives(full, PlatformInfo.IsArm64)) continue;
+            if (GameInstaller.IsForeignPlatformNatives(full)) continue;
             if (libs.Any(x => x.Path.Equals(full, StringComparison.Ordinal))) continue;
             libs.Add((J.Str(J.Node(lib, "name"), ""), full));
         }
@@ -366,7 +366,7 @@ public static class GameLauncher
             // strings, and a failed rule drops the whole entry.
             if (entry is JsonObject obj)
             {
-                if (!JalveLia.Services.GameInstaller.RulesAllow(J.Node(obj, "rules"))) continue;
+                if (!GameInstaller.RulesAllow(J.Node(obj, "rules"))) continue;
                 var value = J.Node(obj, "value");
                 if (value is JsonArray arr)
                 {
@@ -467,9 +467,9 @@ public static class GameLauncher
         // LastOrDefault picks the root-most id that starts with digits.digits, normally the
         // vanilla version. "1.20.1" gives true, "1.19.4" false, and an id like "24w14a" matches
         // nothing and gives false.
-        var idNode = chain.Select(n => J.Str(J.Node(n, "id"), "")).LastOrDefault(id => Regex.IsMatch(id, @"^\d+\.\d+"))
+        var vanillaId = chain.Select(n => J.Str(J.Node(n, "id"), "")).LastOrDefault(id => Regex.IsMatch(id, @"^\d+\.\d+"))
                      ?? "";
-        var m = Regex.Match(idNode, @"^(\d+)\.(\d+)");
+        var m = Regex.Match(vanillaId, @"^(\d+)\.(\d+)");
         if (!m.Success) return false;
         int major = int.Parse(m.Groups[1].Value), minor = int.Parse(m.Groups[2].Value);
         return major > 1 || (major == 1 && minor >= 20);
@@ -639,14 +639,14 @@ public static class GameLauncher
         foreach (var node in chain)
         foreach (var lib in J.Array(J.Node(node, "libraries")))
         {
-            if (!JalveLia.Services.GameInstaller.RulesAllow(J.Node(lib, "rules"))) continue;
+            if (!GameInstaller.RulesAllow(J.Node(lib, "rules"))) continue;
             var path = J.Str(J.Node(J.Node(J.Node(lib, "downloads"), "artifact"), "path"), "");
             if (string.IsNullOrWhiteSpace(path)) path = PathFromName(J.Str(J.Node(lib, "name"), ""));
             if (string.IsNullOrWhiteSpace(path)) continue;
-            if (!JalveLia.Services.GameInstaller.IsMacNatives(path)) continue;
-            var full = JalveLia.Services.GameInstaller.SafeLibraryPath(path);
+            if (!GameInstaller.IsMacNatives(path)) continue;
+            var full = GameInstaller.SafeLibraryPath(path);
             if (full != null && File.Exists(full))
-                list.Add((full, JalveLia.Services.GameInstaller.NativeSubdir(path)));
+                list.Add((full, GameInstaller.NativeSubdir(path)));
         }
         // Dedup keeps the first, most derived, subdir for a jar listed more than once.
         return list.GroupBy(x => x.Path).Select(g => g.First()).ToList();
@@ -689,7 +689,7 @@ public static class GameLauncher
         var extracted = new List<string>();
         foreach (var (path, subdir) in jars)
         {
-            try { extracted.AddRange(JalveLia.Services.GameInstaller.ExtractNatives(path, nativesDir, subdir)); }
+            try { extracted.AddRange(GameInstaller.ExtractNatives(path, nativesDir, subdir)); }
             catch (Exception ex)
             {
                 // Record the failed extraction before rethrowing.
@@ -768,8 +768,8 @@ public static class GameLauncher
             foreach (var entry in Classpath.Split(':', StringSplitOptions.RemoveEmptyEntries))
             {
                 if (!File.Exists(entry)) return false;
-                if (JalveLia.Services.GameInstaller.IsForeignPlatformNatives(entry)
-                    || JalveLia.Services.GameInstaller.IsForeignArchNatives(entry, PlatformInfo.IsArm64))
+                if (GameInstaller.IsForeignPlatformNatives(entry)
+                    || GameInstaller.IsForeignArchNatives(entry, PlatformInfo.IsArm64))
                     return false;
             }
             return File.Exists(ClientJar);

@@ -202,11 +202,11 @@ public static class JavaService
         var text = await http.GetStringAsync(url, ct);
         var array = JsonNode.Parse(text);
         var node = J.Array(array).FirstOrDefault();
-        var package = J.Node(J.Node(node!, "binary"), "package");
-        var name = J.Str(J.Node(package!, "name"));
-        var link = J.Str(J.Node(package!, "link"));
-        var checksum = J.Str(J.Node(package!, "checksum")).Trim();
-        var size = J.Long(J.Node(package!, "size"));
+        var package = J.Node(J.Node(node, "binary"), "package");
+        var name = J.Str(J.Node(package, "name"));
+        var link = J.Str(J.Node(package, "link"));
+        var checksum = J.Str(J.Node(package, "checksum")).Trim();
+        var size = J.Long(J.Node(package, "size"));
         if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(link))
             throw new InvalidOperationException("没有拿到 Java 下载地址，请检查网络后重试");
         var archive = Path.Combine(DataPaths.Downloads, $"jdk-{req}-{PlatformInfo.AdoptiumArch}.tar.gz");
@@ -223,7 +223,7 @@ public static class JavaService
             var candidates = new List<string> { link };
             if (link.Contains("github.com", StringComparison.OrdinalIgnoreCase))
                 candidates.Add("https://gh-proxy.com/" + link);
-            var client = new ApiClient(null);
+            var client = new ApiClient();
             Exception? last = null;
             foreach (var cand in candidates)
             {
@@ -231,10 +231,10 @@ public static class JavaService
                 {
                     // Download progress fills 0 to 95. For example, 50 MB of 200 MB reports 23.75.
                     // An unknown total reports 0.
-                    var p = progress == null ? null : new Progress<(long, long)>(t =>
+                    var p = progress == null ? null : new Progress<(long Done, long Total)>(t =>
                         progress.Report(new LaunchProgressInfo("java",
-                            t.Item2 > 0 ? Math.Min(95, t.Item1 * 95.0 / t.Item2) : 0,
-                            $"下载 Java {FormatSize(t.Item1)} / {FormatSize(t.Item2)}")));
+                            t.Total > 0 ? Math.Min(95, t.Done * 95.0 / t.Total) : 0,
+                            $"下载 Java {FormatSize(t.Done)} / {FormatSize(t.Total)}")));
                     await client.DownloadFileAsync(cand, archive, p, ct, size, 8);
                     // last is reset so the error is thrown only when every candidate fails.
                     last = null;

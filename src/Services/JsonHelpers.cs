@@ -74,7 +74,7 @@ public static class J
     public static List<JsonNode?> Array(JsonNode? node)
     {
         if (node is JsonArray a)
-            return a.Where(x => x != null).Select(x => (JsonNode?)x).ToList();
+            return a.Where(x => x != null).ToList();
         return new List<JsonNode?>();
     }
 }

@@ -20,7 +20,7 @@ namespace JalveLia.Services;
 /// </summary>
 public sealed class ModpackService
 {
-    private readonly ApiClient _api = new(null);
+    private readonly ApiClient _api = new();
     private readonly GameInstaller _installer = new();
 
     /// <summary>整合包已安装信息（存于 DataPaths.InstanceFile）。</summary>

@@ -103,8 +103,8 @@ public sealed class MrpackInstaller
             throw new IOException($"有 {failed.Count} 个模组文件下载失败（{string.Join("；", failed.Take(3))}）");
 
         progress?.Report(new GameInstallProgress("pack", to - 1, "铺 overrides…", total, total));
-        using var archiveStream = ZipFile.OpenRead(archive);
-        foreach (var entry in archiveStream.Entries)
+        using var zip = ZipFile.OpenRead(archive);
+        foreach (var entry in zip.Entries)
         {
             ct.ThrowIfCancellationRequested();
             // Backslashes are normalised so entries written with Windows separators still match

@@ -152,8 +152,7 @@ public sealed class ProfileViewModel : PageViewModel
         // A saved session replaces the current one; with none saved, the current one stays.
         _session = AuthService.Shared.LoadSaved() ?? _session;
         // Falls back to the stored account name when there is no session.
-        var stats = await _api.GetPlayerStatsAsync(_session?.Name ?? _main.Settings.AccountName);
-        _stats = stats;
+        _stats = await _api.GetPlayerStatsAsync(_session?.Name ?? _main.Settings.AccountName);
         // Settings keep their previous values when there is no session.
         _main.Settings.AccountName = _session?.Name ?? _main.Settings.AccountName;
         _main.Settings.AccountUuid = _session?.Uuid ?? _main.Settings.AccountUuid;

@@ -25,7 +25,7 @@ public static class Ui
             // Works only under the classic desktop lifetime with a main window; otherwise nothing
             // is copied and no toast appears.
             var lifetime = Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
-            var clip = (lifetime?.MainWindow as Avalonia.Controls.TopLevel)?.Clipboard;
+            var clip = lifetime?.MainWindow?.Clipboard;
             // The write is not awaited, so the toast can show before it completes.
             if (clip != null) { _ = clip.SetTextAsync(text ?? ""); Toast("已复制到剪贴板"); }
         }

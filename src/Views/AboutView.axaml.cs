@@ -10,9 +10,7 @@ namespace JalveLia.Views
         /// </summary>
         public AboutView()
         {
-#pragma warning disable 612, 618
-            this.InitializeComponent();
-#pragma warning restore 612, 618
+            InitializeComponent();
         }
     }
 }
