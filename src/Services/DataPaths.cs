@@ -67,14 +67,12 @@ public static class DataPaths
 
     private static string DefaultRoot()
     {
-        if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(
-                System.Runtime.InteropServices.OSPlatform.OSX))
+        if (PlatformInfo.IsMac)
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library", "Application Support", "BravelioLauncher");
         }
-        if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(
-                System.Runtime.InteropServices.OSPlatform.Windows))
+        if (PlatformInfo.IsWindows)
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BravelioLauncher");
         }

@@ -25,7 +25,7 @@ public static class PlatformInfo
     public static string AppVersion => "1.4.0";
 
     /// <summary>构建指纹。</summary>
-    public static string BuildLabel => "1.4.0 · macOS " + ArchLabel;
+    public static string BuildLabel => AppVersion + " · macOS " + ArchLabel;
 
     /// <summary>UI 字体回退链。</summary>
     public static string UiFont => IsMac ? "SF Pro Text, PingFang SC, Helvetica Neue"

@@ -95,7 +95,7 @@ namespace JalveLia.ViewModels
     public sealed class SettingsViewModel : PageViewModel
     {
         private readonly MainViewModel _main;
-        private readonly LauncherSettings S;
+        private readonly LauncherSettings _settings;
         private int _section;
         private bool _loading;
         private int _selectedJavaIndex;
@@ -125,7 +125,7 @@ namespace JalveLia.ViewModels
             set { if (!_loading && Set(ref _selectedJavaIndex, value)) ApplyJavaSelection(); }
         }
 
-        public string PlayerName => string.IsNullOrWhiteSpace(S.AccountName) ? "未登录" : S.AccountName;
+        public string PlayerName => string.IsNullOrWhiteSpace(_settings.AccountName) ? "未登录" : _settings.AccountName;
 
         public string JavaHint => JavaRuntimes.Count == 0 ? "未检测到本机 Java，可在启动时自动下载" : $"已检测 {JavaRuntimes.Count} 个 Java 运行时";
 
@@ -140,7 +140,7 @@ namespace JalveLia.ViewModels
                 var v = Math.Round(value / 256.0) * 256.0;
                 if (v < 512) v = 512;
                 if (!Set(ref _memory, v)) return;
-                S.MemoryMb = (int)v;
+                _settings.MemoryMb = (int)v;
                 RaiseAll(nameof(MemoryText), nameof(MemoryCaption));
                 Save();
             }
@@ -162,7 +162,7 @@ namespace JalveLia.ViewModels
                 if (!Set(ref _selectedResolution, value)) return;
                 // Clamped so an index of -1 or past the end from the binding still maps to a
                 // listed resolution.
-                S.Resolution = Resolutions[Math.Clamp(value, 0, Resolutions.Count - 1)];
+                _settings.Resolution = Resolutions[Math.Clamp(value, 0, Resolutions.Count - 1)];
                 Save();
             }
         }
@@ -170,25 +170,25 @@ namespace JalveLia.ViewModels
         public bool Fullscreen
         {
             get => _fullscreen;
-            set { if (Set(ref _fullscreen, value)) { S.Fullscreen = value; Save(); } }
+            set { if (Set(ref _fullscreen, value)) { _settings.Fullscreen = value; Save(); } }
         }
 
         public bool AutoConnect
         {
             get => _autoConnect;
-            set { if (Set(ref _autoConnect, value)) { S.AutoConnect = value; Save(); } }
+            set { if (Set(ref _autoConnect, value)) { _settings.AutoConnect = value; Save(); } }
         }
 
         public string JvmArgs
         {
             get => _jvmArgs;
-            set { if (Set(ref _jvmArgs, value)) { S.JvmArgs = value; Save(); } }
+            set { if (Set(ref _jvmArgs, value)) { _settings.JvmArgs = value; Save(); } }
         }
 
         public bool OptimizeMemory
         {
             get => _optimizeMemory;
-            set { if (Set(ref _optimizeMemory, value)) { S.OptimizeMemoryBeforeLaunch = value; Save(); } }
+            set { if (Set(ref _optimizeMemory, value)) { _settings.OptimizeMemoryBeforeLaunch = value; Save(); } }
         }
 
         public int ThemeIndex
@@ -199,8 +199,8 @@ namespace JalveLia.ViewModels
                 if (!Set(ref _themeIndex, value)) return;
                 // Same mapping as LoadFromSettings in reverse: 1 light, 2 dark, anything else
                 // system.
-                S.Theme = value switch { 1 => "light", 2 => "dark", _ => "system" };
-                _main.ApplyTheme(S.Theme);
+                _settings.Theme = value switch { 1 => "light", 2 => "dark", _ => "system" };
+                _main.ApplyTheme(_settings.Theme);
                 RaiseAll(nameof(IsThemeSystem), nameof(IsThemeLight), nameof(IsThemeDark));
                 Save();
             }
@@ -209,7 +209,7 @@ namespace JalveLia.ViewModels
         public bool ReduceMotion
         {
             get => _reduceMotion;
-            set { if (Set(ref _reduceMotion, value)) { S.ReduceMotion = value; Save(); } }
+            set { if (Set(ref _reduceMotion, value)) { _settings.ReduceMotion = value; Save(); } }
         }
 
         public bool IsThemeSystem => _themeIndex == 0;
@@ -222,7 +222,7 @@ namespace JalveLia.ViewModels
             set
             {
                 if (!Set(ref _alwaysOnTop, value)) return;
-                S.AlwaysOnTop = value;
+                _settings.AlwaysOnTop = value;
                 Ui.Host?.SetAlwaysOnTop(value);
                 Save();
             }
@@ -236,8 +236,8 @@ namespace JalveLia.ViewModels
                 if (!Set(ref _sourceIndex, value)) return;
                 // Only index 1 means the official source; every other index is the mirror,
                 // matching how LoadFromSettings reads it back.
-                S.DownloadSource = value == 1 ? "official" : "mirror";
-                GameInstaller.UseMirror = (value != 1);
+                _settings.DownloadSource = value == 1 ? "official" : "mirror";
+                GameInstaller.UseMirror = value != 1;
                 Save();
             }
         }
@@ -272,7 +272,7 @@ namespace JalveLia.ViewModels
         public SettingsViewModel(MainViewModel main, LauncherSettings settings)
         {
             _main = main;
-            S = settings;
+            _settings = settings;
             // A null command parameter selects the launch section.
             SectionCommand = new RelayCommand<int?>(i => SetSection(i ?? 0));
             SetThemeCommand = new RelayCommand<int?>(i => ThemeIndex = i ?? 0);
@@ -304,23 +304,23 @@ namespace JalveLia.ViewModels
         private void LoadFromSettings()
         {
             _loading = true;
-            _memory = S.MemoryMb;
-            _fullscreen = S.Fullscreen;
-            _autoConnect = S.AutoConnect;
-            _jvmArgs = S.JvmArgs;
-            _optimizeMemory = S.OptimizeMemoryBeforeLaunch;
+            _memory = _settings.MemoryMb;
+            _fullscreen = _settings.Fullscreen;
+            _autoConnect = _settings.AutoConnect;
+            _jvmArgs = _settings.JvmArgs;
+            _optimizeMemory = _settings.OptimizeMemoryBeforeLaunch;
             // Any theme string other than "light" or "dark" loads as system.
-            _themeIndex = S.Theme switch { "light" => 1, "dark" => 2, _ => 0 };
-            _reduceMotion = S.ReduceMotion;
-            _alwaysOnTop = S.AlwaysOnTop;
-            _sourceIndex = S.DownloadSource == "official" ? 1 : 0;
+            _themeIndex = _settings.Theme switch { "light" => 1, "dark" => 2, _ => 0 };
+            _reduceMotion = _settings.ReduceMotion;
+            _alwaysOnTop = _settings.AlwaysOnTop;
+            _sourceIndex = _settings.DownloadSource == "official" ? 1 : 0;
             // Every installer follows the saved source, including after a restart or a reset.
             GameInstaller.UseMirror = _sourceIndex != 1;
-            var resIndex = Resolutions.IndexOf(S.Resolution);
+            var resIndex = Resolutions.IndexOf(_settings.Resolution);
             _selectedResolution = resIndex >= 0 ? resIndex : 0;
             // An unknown stored resolution falls back to the first entry; the corrected value is
             // only kept in memory here, since nothing is saved.
-            if (resIndex < 0) S.Resolution = Resolutions[0];
+            if (resIndex < 0) _settings.Resolution = Resolutions[0];
             _loading = false;
             RaiseAll(
                 nameof(MemoryValue), nameof(MemoryText), nameof(MemoryCaption), nameof(MaxMemory),
@@ -355,14 +355,14 @@ namespace JalveLia.ViewModels
             // anything out of range falls back to auto with an empty path and major 0.
             if (_selectedJavaIndex <= 0 || _selectedJavaIndex > JavaRuntimes.Count)
             {
-                S.JavaPath = "";
-                S.JavaMajor = 0;
+                _settings.JavaPath = "";
+                _settings.JavaMajor = 0;
             }
             else
             {
                 var j = JavaRuntimes[_selectedJavaIndex - 1];
-                S.JavaPath = j.Path;
-                S.JavaMajor = j.Major;
+                _settings.JavaPath = j.Path;
+                _settings.JavaMajor = j.Major;
             }
             Save();
             Raise(nameof(JavaHint));
@@ -382,13 +382,13 @@ namespace JalveLia.ViewModels
                 JavaOptions.AddRange(JavaRuntimes.Select(j => j.Display));
                 _loading = true;
                 var index = 0;
-                if (!string.IsNullOrWhiteSpace(S.JavaPath))
+                if (!string.IsNullOrWhiteSpace(_settings.JavaPath))
                 {
-                    var found = JavaRuntimes.ToList().FindIndex(j => string.Equals(j.Path, S.JavaPath, StringComparison.Ordinal));
+                    var found = JavaRuntimes.ToList().FindIndex(j => string.Equals(j.Path, _settings.JavaPath, StringComparison.Ordinal));
                     if (found >= 0) index = found + 1;
                 }
                 // Set through the field, not the setter, so a rescan never writes settings. If the
-                // saved path is not among the scanned runtimes the box shows auto, yet S.JavaPath
+                // saved path is not among the scanned runtimes the box shows auto, yet _settings.JavaPath
                 // keeps the saved value.
                 _selectedJavaIndex = index;
                 RaiseAll(nameof(JavaOptions), nameof(SelectedJavaIndex), nameof(JavaHint));
@@ -403,8 +403,8 @@ namespace JalveLia.ViewModels
             if (string.IsNullOrWhiteSpace(file)) return;
             var major = await JavaService.MajorVersionAsync(file);
             if (major <= 0) { Ui.Toast("这个文件不是可用的 Java 可执行文件"); return; }
-            S.JavaPath = file;
-            S.JavaMajor = major;
+            _settings.JavaPath = file;
+            _settings.JavaMajor = major;
             Save();
             // Rescans so that a picked file that is also a scanned runtime gets selected in the
             // list; otherwise the box shows auto while the picked path stays saved.
@@ -489,23 +489,23 @@ namespace JalveLia.ViewModels
         private async Task ResetAsync()
         {
             if (!await Ui.ConfirmAsync("恢复默认设置", "将重置内存、分辨率、Java 与界面选项。账号、整合包与存档不会受影响。", "恢复默认")) return;
-            S.MemoryMb = PlatformInfo.RecommendedMemoryMb();
-            S.Resolution = "1280 × 720";
-            S.Fullscreen = false;
-            S.AutoConnect = true;
-            S.JvmArgs = "";
-            S.JavaPath = "";
-            S.JavaMajor = 0;
-            S.Theme = "system";
-            S.ReduceMotion = false;
-            S.AlwaysOnTop = false;
-            S.DownloadSource = "mirror";
+            _settings.MemoryMb = PlatformInfo.RecommendedMemoryMb();
+            _settings.Resolution = "1280 × 720";
+            _settings.Fullscreen = false;
+            _settings.AutoConnect = true;
+            _settings.JvmArgs = "";
+            _settings.JavaPath = "";
+            _settings.JavaMajor = 0;
+            _settings.Theme = "system";
+            _settings.ReduceMotion = false;
+            _settings.AlwaysOnTop = false;
+            _settings.DownloadSource = "mirror";
             Save();
             // The values above are saved first. Reloading then refreshes the backing fields
             // without running the setters, so the theme and topmost side effects are reapplied by
             // hand after it.
             LoadFromSettings();
-            _main.ApplyTheme(S.Theme);
+            _main.ApplyTheme(_settings.Theme);
             Ui.Host?.SetAlwaysOnTop(false);
             // Rescanning resets the Java box to auto now that JavaPath is empty.
             await ScanJavaAsync();
@@ -516,7 +516,7 @@ namespace JalveLia.ViewModels
         {
             // Suppressed while fields are being loaded, so reloading never writes settings back.
             if (_loading) return;
-            SettingsStore.Save(S);
+            SettingsStore.Save(_settings);
         }
 
         public override async Task RefreshAsync()

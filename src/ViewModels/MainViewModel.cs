@@ -195,7 +195,7 @@ public sealed class MainViewModel : ObservableObject, IUiHost
                     SecondaryText = "退出",
                     ShowClose = false,
                     LinkText = "打开发布页",
-                    LinkUrl = "https://github.com/QuasaTia08-Mc/BravelioLauncher/releases"
+                    LinkUrl = UpdateService.ReleasesUrl
                 };
                 // Result 1 is the primary button and opens the download page. After that the
                 // launcher stays open with launch still blocked. Any other result shuts the app
@@ -323,7 +323,7 @@ public sealed class MainViewModel : ObservableObject, IUiHost
             PrimaryText = "前往下载",
             SecondaryText = "取消",
             LinkText = "打开发布页",
-            LinkUrl = "https://github.com/QuasaTia08-Mc/BravelioLauncher/releases"
+            LinkUrl = UpdateService.ReleasesUrl
         };
         if (await ShowDialogAsync(dlg) == 1) PlatformInfo.OpenUrl(gate.DownloadUrl);
         return false;
